@@ -190,7 +190,7 @@ namespace XProtectBridge
                     result += "<SourceId>" + item2.SourceId.ToString() + "</SourceId>";
                     result += "<EventId>" + item2.EventId.ToString() + "</EventId>";
                     var Timestamp = item2.Time.ToString("u");
-                    result += "<Timestamp>" + Timestamp.Substring(0, Timestamp.Length - 2) + "</Timestamp>";
+                    result += "<Timestamp>" + Timestamp.Substring(0, Timestamp.Length - 1) + "</Timestamp>";
                     result += "</Events>";
                 }
                 else if ((item).GetType() == typeof(CameraDeviceStatus)) // Status events have different structure
@@ -200,7 +200,7 @@ namespace XProtectBridge
                     result += "<SourceId>" + item2.DeviceId.ToString() + "</SourceId>";
                     result += "<EventId>" + item2.Started.ToString() + "</EventId>";
                     var Timestamp = item2.Time.ToString("u");
-                    result += "<Timestamp>" + Timestamp.Substring(0, Timestamp.Length - 2) + "</Timestamp>";
+                    result += "<Timestamp>" + Timestamp.Substring(0, Timestamp.Length - 1) + "</Timestamp>";
                     result += "</Events>";
                 }
             }
@@ -240,7 +240,7 @@ namespace XProtectBridge
     // https://msdn.microsoft.com/en-us/library/ms750530(v=vs.110).aspx
     // https://msdn.microsoft.com/en-us/library/ms735093(v=vs.110).aspx
     // https://stackoverflow.com/questions/203084/how-do-i-add-a-custom-soap-header-to-a-wcf-client-request
-    internal class MIPServiceBehavior : Attribute, IDispatchMessageInspector, IServiceBehavior
+    internal class MIPServiceBehavior : Attribute, IDispatchMessageInspector, IServiceBehavior, IErrorHandler
     {
         private const string CUSTOM_HEADER_NAME = "SessionId";
         private const string CUSTOM_HEADER_NAMESPACE = "http://tempuri.org/";
@@ -312,10 +312,22 @@ namespace XProtectBridge
                 {
                     ed.DispatchRuntime.MessageInspectors.Add(this);
                 }
+                cd.ErrorHandlers.Add(this);
             }
         }
 
         public void Validate(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
+        {
+            
+        }
+
+        // required by IErrorHandler: a refused call has had its 401 reply already, so no fault is sent for it
+        public bool HandleError(Exception error)
+        {
+            return error is UnauthorizedAccessException;
+        }
+
+        public void ProvideFault(Exception error, System.ServiceModel.Channels.MessageVersion version, ref System.ServiceModel.Channels.Message fault)
         {
             
         }

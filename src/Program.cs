@@ -84,7 +84,6 @@ namespace XProtectBridge
             ServiceHost host = new ServiceHost(typeof(MIPService), new Uri(_baseUri));
             ServiceMetadataBehavior metadataRestBehavior = new ServiceMetadataBehavior();
             metadataRestBehavior.HttpGetEnabled = true;
-            metadataRestBehavior.MetadataExporter.PolicyVersion = PolicyVersion.Policy12;
 
             // if HTTPS requested
             if ("true".Equals(use_tls))
@@ -103,6 +102,9 @@ namespace XProtectBridge
 
             host.Description.Behaviors.Remove(typeof(ServiceMetadataBehavior));
             host.Description.Behaviors.Add(metadataRestBehavior);
+
+            host.Description.Behaviors.Remove(typeof(MIPServiceBehavior));
+            host.Description.Behaviors.Add(new MIPServiceBehavior());
 
             host.Description.Behaviors.Remove(typeof(ServiceDebugBehavior));
             host.Description.Behaviors.Add(new ServiceDebugBehavior() { IncludeExceptionDetailInFaults = true });
