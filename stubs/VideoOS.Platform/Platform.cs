@@ -76,8 +76,8 @@ namespace VideoOS.Platform
 
         public Item GetItem(Guid id, Guid kind)
         {
-            return SDK.Environment.Site.SelectNodes("//item").Cast<XmlElement>().Select(e => new Item(e, null))
-                .FirstOrDefault(item => item.FQID.ObjectId == id && item.FQID.Kind == kind);
+            return SDK.Environment.Site.SelectNodes("//item").Cast<XmlElement>().Where(e => new Guid(e.GetAttribute("id")) == id)
+                .Select(e => new Item(e, null)).FirstOrDefault(item => item.FQID.Kind == kind);
         }
 
         private List<Item> TopItems(ItemHierarchy hierarchy, Guid? kind)
