@@ -168,7 +168,7 @@ namespace XProtectBridge
             list.CopyTo(array);
             rsClient.SubscribeEventStatus(token, rsSessionId, array);
             rsClient.SubscribeConfigurationStatus(token, rsSessionId, true);
-            rsClients.Add(rsServerId, rsClient);
+            rsClients[rsServerId] = rsClient;
 
             return rsSessionId.ToString();
         }

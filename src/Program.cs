@@ -96,6 +96,7 @@ namespace XProtectBridge
                 ServiceEndpoint se = new ServiceEndpoint(contract, binding, endpointAddress);
                 host.Description.Endpoints.Add(se);
 
+                metadataRestBehavior.HttpGetEnabled = false;
                 metadataRestBehavior.HttpsGetEnabled = true;
                 metadataRestBehavior.HttpsGetUrl = new Uri(_baseUri);
             }
@@ -129,9 +130,9 @@ namespace XProtectBridge
                 }
                 else
                 {
-                    if (!Int32.TryParse(webPort, out port) || port < 0 || port > 100000)
+                    if (!Int32.TryParse(webPort, out port) || port < 0 || port > 65535)
                     {
-                        throw new UriFormatException("Invalid port or port range (valid range 1 to 100000) specified :" + webPort);
+                        throw new UriFormatException("Invalid port or port range (valid range 1 to 65535) specified :" + webPort);
                     }
 
                     try

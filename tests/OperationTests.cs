@@ -96,7 +96,7 @@ namespace XProtectBridge.Tests
         }
 
         [Fact]
-        public void PollConfigServerAnswersTheSubscribedEventsOnceWithWholeSeconds()
+        public void PollConfigServerAnswersTheSubscribedEventsOnceWithWholeSecondsAndASecondSetupStartsAgain()
         {
             string token = Login().Token;
             string recorder = client.GetServers(Site).ChildNodes.Cast<XmlElement>().First().GetAttribute("id");
@@ -106,6 +106,8 @@ namespace XProtectBridge.Tests
                 .Select(e => e.Element("EventId").Value + " " + e.Element("Timestamp").Value);
             Assert.Equal(new[] { MotionStarted + " 2026-12-13 10:00:05", MotionStopped + " 2026-12-13 10:00:17", "True 2026-12-13 09:59:58" }, events);
             Assert.Equal("<root></root>", client.PollConfigServer(recorder, session, token));
+            string again = client.SetupPollConfigServer(recorder, token, MotionStarted, MotionStopped);
+            Assert.Equal(3, XElement.Parse(client.PollConfigServer(recorder, again, token)).Elements("Events").Count());
             Assert.ThrowsAny<FaultException>(() => client.PollConfigServer(Recorder2, session, token));
         }
     }
