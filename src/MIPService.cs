@@ -33,8 +33,8 @@ namespace XProtectBridge
 
         public LoginAttributes LoginWindows(string domain, string username, string password, Uri uri)
         {
-            var cache = new NetworkCredential(username,  password, domain);
-            VideoOS.Platform.SDK.Environment.AddServer(uri, cache, false);
+            var credential = new NetworkCredential(username,  password, domain);
+            VideoOS.Platform.SDK.Environment.AddServer(uri, credential, false);
             return invokeLogin(uri);
         }
 
@@ -56,20 +56,20 @@ namespace XProtectBridge
 
         private XmlElement GetCameras(string serverId, ItemHierarchy hierarchy) // with ItemHierarchy.SystemDefined the microphone ids do not match in events
         {
-            var it = Configuration.Instance.GetItemsByKind(Kind.Camera, hierarchy);
-            var it2 = FindServer(serverId, it);
-            var listCameras = it2.GetChildren();
+            var items = Configuration.Instance.GetItemsByKind(Kind.Camera, hierarchy);
+            var site = FindServer(serverId, items);
+            var cameras = site.GetChildren();
 
-            return SerializeList(listCameras, true).DocumentElement;
+            return SerializeList(cameras, true).DocumentElement;
         }
 
         public XmlElement GetServers(string serverId)
         {
-            var it = Configuration.Instance.GetItems(ItemHierarchy.SystemDefined); // with ItemHierarchy.UserDefined the recorder ids do not match in camera serialization
-            var it2 = FindServer(serverId, it);
+            var items = Configuration.Instance.GetItems(ItemHierarchy.SystemDefined); // with ItemHierarchy.UserDefined the recorder ids do not match in camera serialization
+            var site = FindServer(serverId, items);
             XmlDocument doc = MakeNewXmlDocument();
 
-            foreach (Item child in it2.GetChildren())
+            foreach (Item child in site.GetChildren())
             {
                 if (child.FQID.Kind.Equals(Kind.Server))
                 {
@@ -81,8 +81,8 @@ namespace XProtectBridge
         }
 
         public XmlElement GetConfiguration() {
-            var it = Configuration.Instance.GetItems(ItemHierarchy.SystemDefined);
-            return SerializeList(it, true).DocumentElement;
+            var items = Configuration.Instance.GetItems(ItemHierarchy.SystemDefined);
+            return SerializeList(items, true).DocumentElement;
         }
 
         private LoginAttributes invokeLogin(Uri uri)
@@ -160,8 +160,8 @@ namespace XProtectBridge
         public string SetupPollConfigServer(string rsServerId, string token, string motionStartedId, string motionStoppedId)
         {
             // see RecorderStatusServiceDemOS
-            Item state = Configuration.Instance.GetItem(new Guid(rsServerId), Kind.Server);
-            RecorderStatusService rsClient = new RecorderStatusService(state.Properties["Address"]);
+            Item recorder = Configuration.Instance.GetItem(new Guid(rsServerId), Kind.Server);
+            RecorderStatusService rsClient = new RecorderStatusService(recorder.Properties["Address"]);
             Guid rsSessionId = rsClient.StartStatusSession(token);
             var list = new List<Guid>() { new Guid(motionStartedId), new Guid(motionStoppedId) };
             Guid[] array = new Guid[list.Count];
@@ -185,22 +185,22 @@ namespace XProtectBridge
             {
                 if ((item).GetType() == typeof(EventStatus))
                 {
-                    var item2 = (EventStatus)item;
+                    var eventStatus = (EventStatus)item;
                     result += "<Events>";
-                    result += "<SourceId>" + item2.SourceId.ToString() + "</SourceId>";
-                    result += "<EventId>" + item2.EventId.ToString() + "</EventId>";
-                    var Timestamp = item2.Time.ToString("u");
-                    result += "<Timestamp>" + Timestamp.Substring(0, Timestamp.Length - 1) + "</Timestamp>";
+                    result += "<SourceId>" + eventStatus.SourceId.ToString() + "</SourceId>";
+                    result += "<EventId>" + eventStatus.EventId.ToString() + "</EventId>";
+                    var timestamp = eventStatus.Time.ToString("u");
+                    result += "<Timestamp>" + timestamp.Substring(0, timestamp.Length - 1) + "</Timestamp>";
                     result += "</Events>";
                 }
                 else if ((item).GetType() == typeof(CameraDeviceStatus)) // Status events have different structure
                 {
-                    var item2 = (CameraDeviceStatus)item;
+                    var cameraStatus = (CameraDeviceStatus)item;
                     result += "<Events>";
-                    result += "<SourceId>" + item2.DeviceId.ToString() + "</SourceId>";
-                    result += "<EventId>" + item2.Started.ToString() + "</EventId>";
-                    var Timestamp = item2.Time.ToString("u");
-                    result += "<Timestamp>" + Timestamp.Substring(0, Timestamp.Length - 1) + "</Timestamp>";
+                    result += "<SourceId>" + cameraStatus.DeviceId.ToString() + "</SourceId>";
+                    result += "<EventId>" + cameraStatus.Started.ToString() + "</EventId>";
+                    var timestamp = cameraStatus.Time.ToString("u");
+                    result += "<Timestamp>" + timestamp.Substring(0, timestamp.Length - 1) + "</Timestamp>";
                     result += "</Events>";
                 }
             }
@@ -258,10 +258,10 @@ namespace XProtectBridge
                 var msgHeaders = request.Headers;
                 if (msgHeaders.FindHeader(CUSTOM_HEADER_NAME, CUSTOM_HEADER_NAMESPACE) > -1)
                 {
-                    String authHEader = System.Environment.GetEnvironmentVariable("XPBS_AUTH_KEY"); // this key is randomly generated at server start-up.
-                                                                                                    // So it will refuse connection from all but Recording Server launching it.
+                    String authKey = System.Environment.GetEnvironmentVariable("XPBS_AUTH_KEY"); // this key is randomly generated at server start-up.
+                                                                                                 // So it will refuse connection from all but Recording Server launching it.
                     var val = msgHeaders.GetHeader<string>(CUSTOM_HEADER_NAME, CUSTOM_HEADER_NAMESPACE);
-                    if (!val.Equals(authHEader))
+                    if (!val.Equals(authKey))
                     {
                         // https://stackoverflow.com/questions/240356/wcf-unauthorized-access-and-return-http-error-403
                         OperationContext.Current.RequestContext.Reply(getHttpResponseMessage(ref request, 401, "unauthorized user"));
