@@ -163,10 +163,8 @@ namespace XProtectBridge
             Item recorder = Configuration.Instance.GetItem(new Guid(rsServerId), Kind.Server);
             RecorderStatusService rsClient = new RecorderStatusService(recorder.Properties["Address"]);
             Guid rsSessionId = rsClient.StartStatusSession(token);
-            var list = new List<Guid>() { new Guid(motionStartedId), new Guid(motionStoppedId) };
-            Guid[] array = new Guid[list.Count];
-            list.CopyTo(array);
-            rsClient.SubscribeEventStatus(token, rsSessionId, array);
+            var eventIds = new Guid[] { new Guid(motionStartedId), new Guid(motionStoppedId) };
+            rsClient.SubscribeEventStatus(token, rsSessionId, eventIds);
             rsClient.SubscribeConfigurationStatus(token, rsSessionId, true);
             rsClients[rsServerId] = rsClient;
 
@@ -177,13 +175,10 @@ namespace XProtectBridge
         {
             RecorderStatusService rsClient;
             string result = "<root>";
-            if (rsClients.TryGetValue(serverId, out rsClient)){
-            }else {
-                rsClients.TryGetValue(serverId, out rsClient);
-            }
+            rsClients.TryGetValue(serverId, out rsClient);
             foreach (StatusBase item in rsClient.GetStatus(token, new Guid(sessionId), 5000))
             {
-                if ((item).GetType() == typeof(EventStatus))
+                if (item.GetType() == typeof(EventStatus))
                 {
                     var eventStatus = (EventStatus)item;
                     result += "<Events>";
@@ -193,7 +188,7 @@ namespace XProtectBridge
                     result += "<Timestamp>" + timestamp.Substring(0, timestamp.Length - 1) + "</Timestamp>";
                     result += "</Events>";
                 }
-                else if ((item).GetType() == typeof(CameraDeviceStatus)) // Status events have different structure
+                else if (item.GetType() == typeof(CameraDeviceStatus)) // Status events have different structure
                 {
                     var cameraStatus = (CameraDeviceStatus)item;
                     result += "<Events>";
