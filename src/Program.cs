@@ -9,8 +9,6 @@ using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Net.Sockets;
 
-using VideoOS.Platform.SDK;
-
 namespace XProtectBridge
 {
     class Program
@@ -64,24 +62,23 @@ namespace XProtectBridge
 
         private static ServiceHost GetHost()
         {
-            int TcpPort = GetTcpPort();
-            String webPort = System.Environment.GetEnvironmentVariable("XPBS_WEB_PORT");
-            String use_tls = System.Environment.GetEnvironmentVariable("XPBS_USE_TLS"); // initial provess launching XPBS should set this
+            int tcpPort = GetTcpPort();
+            String use_tls = System.Environment.GetEnvironmentVariable("XPBS_USE_TLS"); // initial process launching XPBS should set this
 
-            string _baseUri = "";
+            string baseUri = "";
 
             if ("true".Equals(use_tls))
             {
                 // HTTPS
-                _baseUri = "https://localhost:" + TcpPort + "/";
+                baseUri = "https://localhost:" + tcpPort + "/";
             }
             else
             {
                 // Unsecured HTTP
-                _baseUri = "http://localhost:" + TcpPort + "/";
+                baseUri = "http://localhost:" + tcpPort + "/";
             }
 
-            ServiceHost host = new ServiceHost(typeof(MIPService), new Uri(_baseUri));
+            ServiceHost host = new ServiceHost(typeof(MIPService), new Uri(baseUri));
             ServiceMetadataBehavior metadataRestBehavior = new ServiceMetadataBehavior();
             metadataRestBehavior.HttpGetEnabled = true;
 
@@ -92,13 +89,13 @@ namespace XProtectBridge
                 binding.Security.Mode = BasicHttpSecurityMode.Transport;
                 binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
                 ContractDescription contract = ContractDescription.GetContract(typeof(IMIPService), typeof(MIPService));
-                EndpointAddress endpointAddress = new EndpointAddress(_baseUri);
+                EndpointAddress endpointAddress = new EndpointAddress(baseUri);
                 ServiceEndpoint se = new ServiceEndpoint(contract, binding, endpointAddress);
                 host.Description.Endpoints.Add(se);
 
                 metadataRestBehavior.HttpGetEnabled = false;
                 metadataRestBehavior.HttpsGetEnabled = true;
-                metadataRestBehavior.HttpsGetUrl = new Uri(_baseUri);
+                metadataRestBehavior.HttpsGetUrl = new Uri(baseUri);
             }
 
             host.Description.Behaviors.Remove(typeof(ServiceMetadataBehavior));
